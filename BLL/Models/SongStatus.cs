@@ -1,0 +1,9 @@
+namespace VeltaBex.Models
+{
+    public enum SongStatus
+    {
+        Stopped,
+        Playing,
+        Paused
+    }
+}
