@@ -13,7 +13,7 @@ namespace VeltaBex.Models
         /// </summary>
         public int DaysOfWeek { get; set; }
         /// <summary>
-        /// Minutes between plays (6, 15, 30 or 60); 0 or none plays at SpecifficTime.
+        /// Minutes between plays (6, 15, 30 or 60); 0 plays at SpecifficTime.
         /// </summary>
         public int? RepeatInterval { get; set; }
         public DateTime? StDateDt { get; set; }
