@@ -122,7 +122,7 @@ namespace VeltaBex.ViewModels
                 new DateTime(2000,1,1, 0, 0, 0),
             };
         private Timer adsTimer = new Timer { Interval = 60000 };
-        private Timer t = new Timer { Interval = 530000 }; //8 minutes and 50 seconds
+        private Timer adsListTimer = new Timer { Interval = 530000 }; //8 minutes and 50 seconds
         private string _rootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private string f = Path.Combine(Assembly.GetExecutingAssembly().Location, "tmp.mp3");
         private List<string> history = new List<string>();
@@ -388,7 +388,7 @@ namespace VeltaBex.ViewModels
         /// </summary>
         private TrackApiVM ChooseTrack()
         {
-            var t = TimeZoneIndex();
+            var timeZone = TimeZoneIndex();
             Random rnd = new Random();
 
             string[] mp3Files = Directory.GetFiles(Path.Combine(_rootPath, DEFAULT_DIR), "*.mp3");
@@ -398,7 +398,7 @@ namespace VeltaBex.ViewModels
             if (_deviceSettings.playlistIsDynamic && _trackList.Count > 0 && _trackList.Count == mp3Files.Length)
             {
 
-                int maxQuoteSum = t.Item2;
+                int maxQuoteSum = timeZone.Item2;
                 // Weighted pick: loto lies in [0, sum), and the loop returns the first track whose
                 // running total reaches it. With quotas 1000, 500 and 2000 (sum 3500) and loto
                 // 1200, the first track ends at 1000 and the second at 1500, so the second is
@@ -408,7 +408,7 @@ namespace VeltaBex.ViewModels
                 int track = 0;
                 foreach (TrackApiVM item in _trackList)
                 {
-                    int quota = GetQuotaForTZI(item, t.Item1);
+                    int quota = GetQuotaForTZI(item, timeZone.Item1);
                     if (track + quota >= loto)
                     {
                         return item;
@@ -561,9 +561,9 @@ namespace VeltaBex.ViewModels
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread, so handlers that touch
             // the player go through the dispatcher, as BreakForAd does.
-            t.Interval = 530000;//8 min and 50 sec
-            t.Start();
-            t.Elapsed += T_Elapsed;
+            adsListTimer.Interval = 530000;//8 min and 50 sec
+            adsListTimer.Start();
+            adsListTimer.Elapsed += AdsListTimer_Elapsed;
             adsTimer.Interval = 60000;
             adsTimer.Start();
             adsTimer.Elapsed += AdsTimer_Elapsed;
@@ -680,7 +680,7 @@ namespace VeltaBex.ViewModels
             BreakForAd();
         }
 
-        private void T_Elapsed(object sender, ElapsedEventArgs e)
+        private void AdsListTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             LoadAdList();
         }
@@ -726,9 +726,9 @@ namespace VeltaBex.ViewModels
         {
             // Stop then Start restarts the 530 s countdown, so the next reload comes a full
             // interval after this one.
-            t.Stop();
+            adsListTimer.Stop();
             _adsList = GetAds();          
-            t.Start();
+            adsListTimer.Start();
         }
 
         private void QueueAds()
@@ -831,10 +831,10 @@ namespace VeltaBex.ViewModels
                                     if (ad.DaysOfWeek <= 0) { ad.DaysOfWeek = (int)tdow; }
                                     if (AdIsInPeriod(ad.StDateDt, ad.EndDateDt) && AdForToday(tdow, ad.DaysOfWeek))
                                     {
-                                        // Restarting t pushes the next ad list reload a full 530 s
-                                        // away.
-                                        t.Stop();
-                                        t.Start();
+                                        // Restarting adsListTimer pushes the next ad list reload a
+                                        // full 530 s away.
+                                        adsListTimer.Stop();
+                                        adsListTimer.Start();
                                         // This runs on a timer thread, while MediaPlayer and the
                                         // bound properties belong to the UI thread. If several ads
                                         // match one tick, each replaces the previous one and the
