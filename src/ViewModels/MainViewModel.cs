@@ -405,15 +405,15 @@ namespace VeltaBex.ViewModels
                 // returned. A zero sum makes loto 0 and picks the first track, and a negative sum
                 // makes Random.Next throw.
                 int loto = rnd.Next(maxQuoteSum); // this is the timezone quota
-                int track = 0;
+                int runningTotal = 0;
                 foreach (TrackApiVM item in _trackList)
                 {
                     int quota = GetQuotaForTZI(item, timeZone.Item1);
-                    if (track + quota >= loto)
+                    if (runningTotal + quota >= loto)
                     {
                         return item;
                     }
-                    track += quota;
+                    runningTotal += quota;
                 }
             }
 
@@ -567,9 +567,9 @@ namespace VeltaBex.ViewModels
             adsTimer.Interval = 60000;
             adsTimer.Start();
             adsTimer.Elapsed += AdsTimer_Elapsed;
-            bool tLong = true;
+            bool fileUnusable = true;
             int triesRead = 0;
-            while (tLong)
+            while (fileUnusable)
             {
                 TrackApiVM selectedTrack = ChooseTrack();
                 triesRead++;
@@ -595,7 +595,7 @@ namespace VeltaBex.ViewModels
                 // The existence check must come first, because FileInfo.Length throws for a
                 // missing file and || skips it then. 102400 bytes is 100 KiB, and smaller files
                 // are rejected so another track is chosen.
-                tLong = !File.Exists(filePath) || fi.Length < 102400;
+                fileUnusable = !File.Exists(filePath) || fi.Length < 102400;
             }
 
             Player.MediaEnded += Player_MediaEnded;
@@ -608,14 +608,14 @@ namespace VeltaBex.ViewModels
             LoadSettings();
             QueueAds();
 
-            bool tLong = true;
+            bool fileUnusable = true;
             string filePath = string.Empty;
             int triesRead = 0;
             Status = SongStatus.Stopped;
 
             bool playEncryptedFiles = true;
 
-            while (tLong)
+            while (fileUnusable)
             {
                 // Queued ads go before music. Without block stacking the rest of the queue is
                 // dropped after one ad, so at most one ad plays between tracks. Ad files are
@@ -637,7 +637,7 @@ namespace VeltaBex.ViewModels
                 {
                     triesRead++;
                     TrackApiVM trackApi = ChooseTrack();
-                    var breakForNumPages = DateTime.Now;
+                    var now = DateTime.Now;
                     var timeAnHourAgo = DateTime.Now.AddHours(-1);
 
                     // The song must not be played in the last hour
@@ -647,12 +647,12 @@ namespace VeltaBex.ViewModels
                         // ChooseTrack gets a different seed.
                         trackApi = ChooseTrack();
                         Thread.Sleep(30); // The processor must be able to rest
-                        breakForNumPages = DateTime.Now;
+                        now = DateTime.Now;
                         timeAnHourAgo = DateTime.Now.AddHours(-1);
                     }
 
                     filePath = Path.Combine(_rootPath, DEFAULT_DIR, trackApi.FileName);
-                    trackApi.LastPlayed = breakForNumPages;
+                    trackApi.LastPlayed = now;
                     // After more tries than tracks, or more than 100, both lists are reloaded from
                     // disk.
                     if (triesRead > _trackList.Count || triesRead > 100)
@@ -664,7 +664,7 @@ namespace VeltaBex.ViewModels
                 }
 
                 FileInfo fi = new FileInfo(filePath);
-                tLong = !File.Exists(filePath) || fi.Length < 102400;
+                fileUnusable = !File.Exists(filePath) || fi.Length < 102400;
 
                 // Drops forward entries past historyPos. With [a,b,c] at position 0, the end of a
                 // leaves [a], and the next track makes it [a,d].
