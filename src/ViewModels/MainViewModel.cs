@@ -538,11 +538,7 @@ namespace VeltaBex.ViewModels
         {
             // The sync runs on a pool thread and is not awaited, so the loading below proceeds
             // alongside it.
-            Task.Run(() =>
-            {
-                var sm = new SyncManager();
-                sm.Run();
-            });
+            Task.Run(() => new SyncManager().Run());
             // Settings must load before the track list, since LoadTrackList and ChooseTrack read
             // _deviceSettings.
             LoadSettings();
@@ -671,7 +667,7 @@ namespace VeltaBex.ViewModels
                 RenewHistory();
             }
 
-            CurrentSong = new Song { Name = Path.GetFileName(filePath), FilePath = filePath }; ;
+            CurrentSong = new Song { Name = Path.GetFileName(filePath), FilePath = filePath };
             Play(filePath, playEncryptedFiles);
         }
 
