@@ -342,14 +342,13 @@ namespace VeltaBex.ViewModels
             }
             else
             {
-                string dirPath = Path.Combine(_rootPath, DEFAULT_DIR);
-                if (!Directory.Exists(dirPath))
+                if (!Directory.Exists(tracksDirectoryPath))
                 {
                     throw new Exception("Не могат да бъдат заредени музикални произведения. Моля уверете се, че има такива в папката.");
                 }
                 // Directory mode gives every mp3 quota 1000 in each zone, so all tracks weigh the
                 // same.
-                string[] filesInDir = Directory.GetFiles(dirPath, "*.mp3");
+                string[] filesInDir = Directory.GetFiles(tracksDirectoryPath, "*.mp3");
 
                 for (int i = 0; i < filesInDir.Length; i++)
                 {
