@@ -318,7 +318,7 @@ namespace VeltaBex.ViewModels
         }
 
         /// <summary>
-        /// Load tracks from JSON file and add quote for current time zone
+        /// Loads the tracks from the JSON file or the Tracks folder, and sums each zone's quotas
         /// </summary>
         private void LoadTrackList()
         {
@@ -383,7 +383,7 @@ namespace VeltaBex.ViewModels
             _trackList.Shuffle();
         }
         /// <summary>
-        /// Use the time zones to select song with lower quote
+        /// Uses the quotas of the current time zone to pick a song
         /// </summary>
         private TrackApiVM ChooseTrack()
         {
@@ -473,7 +473,7 @@ namespace VeltaBex.ViewModels
             return tz;
         }
         /// <summary>
-        /// Reads and apply device RTTTL, Play Ads If Playlist Breaks and other settings
+        /// Reads the device settings: whether ads break the playlist, stack in blocks, and the others
         /// </summary>
         private void LoadSettings()
         {
