@@ -124,7 +124,7 @@ namespace VeltaBex.ViewModels
         private Timer adsTimer = new Timer { Interval = 60000 };
         private Timer adsListTimer = new Timer { Interval = 530000 }; //8 minutes and 50 seconds
         private string _rootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        private string f = Path.Combine(Assembly.GetExecutingAssembly().Location, "tmp.mp3");
+        private string _tmpFilePath = Path.Combine(Assembly.GetExecutingAssembly().Location, "tmp.mp3");
         private List<string> history = new List<string>();
         private int historyPos = -1;
         private List<ClientPlaylistAdVM> _adsList = new List<ClientPlaylistAdVM>();
