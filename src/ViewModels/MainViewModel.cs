@@ -635,8 +635,10 @@ namespace VeltaBex.ViewModels
                     var now = DateTime.Now;
                     var timeAnHourAgo = DateTime.Now.AddHours(-1);
 
-                    // The song must not be played in the last hour
-                    while (trackApi.LastPlayed.HasValue && trackApi.LastPlayed.Value > timeAnHourAgo)
+                    // The song must not be played in the last hour. After 100 picks that all
+                    // were, as when every track has played within the hour, the last one is kept.
+                    int recentPicks = 0;
+                    while (trackApi.LastPlayed.HasValue && trackApi.LastPlayed.Value > timeAnHourAgo && ++recentPicks < 100)
                     {
                         // The pause also lets the tick count move on, so the new Random in
                         // ChooseTrack gets a different seed.
