@@ -749,7 +749,7 @@ namespace VeltaBex.ViewModels
                 {
                     if (!_adsBlock.Contains(ad) && AdIsInPeriod(ad.StDateDt, ad.EndDateDt) && AdForToday(tdow, ad.DaysOfWeek))
                     {
-                        if (ad.RepeatInterval == 6 && !(mnt6 && _adsPlayedLast60min.Contains(ad)))
+                        if (ad.RepeatInterval == 6 && !(mnt6 && !_adsPlayedLast60min.Contains(ad)))
                         {
                             continue;
                         }
