@@ -744,7 +744,8 @@ namespace VeltaBex.ViewModels
 
             foreach (var ad in _adsList)
             {
-                if (ad.DaysOfWeek <= 0) { ad.DaysOfWeek = (int)tdow; }
+                // An ad without a day mask gets today's bit, as AdForToday maps the days.
+                if (ad.DaysOfWeek <= 0) { ad.DaysOfWeek = 1 << (((int)tdow + 6) % 7); }
                 if (ad.RepeatInterval == 6 && mnt6 || ad.RepeatInterval == 15 && mnt15 || ad.RepeatInterval == 30 && mnt30 || ad.RepeatInterval == 60 && mnt60)
                 {
                     if (!_adsBlock.Contains(ad) && AdIsInPeriod(ad.StDateDt, ad.EndDateDt) && AdForToday(tdow, ad.DaysOfWeek))
@@ -825,7 +826,7 @@ namespace VeltaBex.ViewModels
                                 {
                                     ad.LastPlayed = de;
                                     DayOfWeek tdow = DateTime.Now.DayOfWeek;
-                                    if (ad.DaysOfWeek <= 0) { ad.DaysOfWeek = (int)tdow; }
+                                    if (ad.DaysOfWeek <= 0) { ad.DaysOfWeek = 1 << (((int)tdow + 6) % 7); }
                                     if (AdIsInPeriod(ad.StDateDt, ad.EndDateDt) && AdForToday(tdow, ad.DaysOfWeek))
                                     {
                                         // Restarting adsListTimer pushes the next ad list reload a
