@@ -223,9 +223,12 @@ namespace VeltaBex.ViewModels
                         decryptTrack(TrackPath, filePath);
                     }
 
-                    // The original encrypted path is stored, not the temp copy, so a replay
-                    // decrypts again.
-                    AddToHistory(TrackPath);
+                    // Only encrypted tracks are stored, by their original path and not the temp
+                    // copy, since a replay decrypts again. Plain ads stay out.
+                    if (trackIsEncrypted)
+                    {
+                        AddToHistory(TrackPath);
+                    }
                     Player.Open(new Uri(filePath, UriKind.RelativeOrAbsolute));
                 }
                 else
