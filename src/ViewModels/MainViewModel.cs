@@ -633,6 +633,8 @@ namespace VeltaBex.ViewModels
                 }
                 else
                 {
+                    // Set again, since an earlier pass may have chosen an ad whose file was unusable.
+                    playEncryptedFiles = true;
                     triesRead++;
                     TrackApiVM trackApi = ChooseTrack();
                     var now = DateTime.Now;
