@@ -402,16 +402,17 @@ namespace VeltaBex.ViewModels
 
                 int maxQuoteSum = timeZone.Item2;
                 // Weighted pick: loto lies in [0, sum), and the loop returns the first track whose
-                // running total reaches it. With quotas 1000, 500 and 2000 (sum 3500) and loto
+                // running total exceeds it. With quotas 1000, 500 and 2000 (sum 3500) and loto
                 // 1200, the first track ends at 1000 and the second at 1500, so the second is
-                // returned. A zero sum makes loto 0 and picks the first track, and a negative sum
-                // makes Random.Next throw.
+                // returned. A zero-quota track is never returned. A zero sum makes loto 0, so no
+                // track is returned and the uniform pick below is used, and a negative sum makes
+                // Random.Next throw.
                 int loto = rnd.Next(maxQuoteSum); // this is the timezone quota
                 int runningTotal = 0;
                 foreach (TrackApiVM item in _trackList)
                 {
                     int quota = GetQuotaForTZI(item, timeZone.Item1);
-                    if (runningTotal + quota >= loto)
+                    if (runningTotal + quota > loto)
                     {
                         return item;
                     }
